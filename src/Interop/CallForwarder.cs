@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Runtime.CompilerServices;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 
@@ -22,7 +25,7 @@ namespace Interop
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static bool TryAdvance(object o, object forwarder, long start, long end)
 		{
-			return ((Bridge.Dynamic.DynamicCallSites)o).knj4sbsFIE((CallForwarder)forwarder, start, end);
+			return ((Bridge.Dynamic.DynamicCallSites)o).RaiseItemAddedAt((CallForwarder)forwarder, start, end);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -258,6 +261,192 @@ namespace Interop
 			// Monitor.Exit throws SynchronizationLockException when the calling thread does not
 			// hold the lock on obj.
 			Monitor.Exit(obj);
+		}
+
+		/// <summary>
+		/// The epoch that DateTimeReader adds its seconds to.
+		/// </summary>
+		internal static readonly DateTime aQwWDXyOqE = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
+		/// <summary>
+		/// The item's name in the archive, unique within it.
+		/// </summary>
+		internal string key;
+
+		internal Bridge.Dynamic.DynamicCallSites archive;
+
+		internal DynamicResults.ConnectionSettings method;
+
+		internal long compressedSize;
+
+		internal long size;
+
+		/// <summary>
+		/// Where the item's data starts in the archive.
+		/// </summary>
+		internal long offset;
+
+		/// <summary>
+		/// The modified time of the header's 0x5455 field, null where it has none.
+		/// </summary>
+		internal DateTime? modified;
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static int AJ9N1UCw3S(object o, int index, ushort value)
+		{
+			((byte[])o)[index] = (byte)value;
+			((byte[])o)[index + 1] = (byte)(value >> 8);
+			return index + 2;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal DynamicResults.ConnectionSettings nv5rqoxmGY()
+		{
+			return method;
+		}
+
+		/// <summary>
+		/// Reads the local file header at the stream's position and leaves the stream after the
+		/// item's data. Returns null where no local file header starts there.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static CallForwarder Read(Bridge.Dynamic.DynamicCallSites archive, Stream stream, Dictionary<string, CallForwarder> items)
+		{
+			long position = stream.Position;
+			byte[] header = new byte[30];
+			if (CopyBlock(stream, header, 0, header.Length, null) < header.Length || BitConverter.ToUInt32(header, 0) != 0x04034b50)
+			{
+				return null;
+			}
+			byte[] name = new byte[BitConverter.ToUInt16(header, 26)];
+			byte[] extra = new byte[BitConverter.ToUInt16(header, 28)];
+			CopyBlock(stream, name, 0, name.Length, null);
+			CopyBlock(stream, extra, 0, extra.Length, null);
+			CallForwarder item = new CallForwarder();
+			item.archive = archive;
+			item.method = (DynamicResults.ConnectionSettings)BitConverter.ToUInt16(header, 8);
+			item.compressedSize = BitConverter.ToUInt32(header, 18);
+			item.size = BitConverter.ToUInt32(header, 22);
+			for (int i = 0; i + 4 <= extra.Length; i += 4 + BitConverter.ToUInt16(extra, i + 2))
+			{
+				ushort id = BitConverter.ToUInt16(extra, i);
+				int length = BitConverter.ToUInt16(extra, i + 2);
+				if (id == 0x0001)
+				{
+					Int64Reader reader = new Int64Reader();
+					reader.Buffer = extra;
+					reader.Offset = i + 4;
+					reader.Remaining = length;
+					reader.Position = position;
+					if (item.size == 0xFFFFFFFF)
+					{
+						item.size = reader.ReadInt64();
+					}
+					if (item.compressedSize == 0xFFFFFFFF)
+					{
+						item.compressedSize = reader.ReadInt64();
+					}
+				}
+				else if (id == 0x5455 && length > 0 && (extra[i + 4] & 1) != 0)
+				{
+					DateTimeReader reader = new DateTimeReader();
+					reader.Buffer = extra;
+					reader.Offset = i + 5;
+					reader.Remaining = length - 1;
+					item.modified = reader.ReadDateTime();
+				}
+			}
+			item.key = Encoding.UTF8.GetString(name);
+			if (items.ContainsKey(item.key))
+			{
+				RegexRewriter.ResetCounter();
+				while (items.ContainsKey(item.key))
+				{
+					item.key = RegexRewriter.RewriteText(item.key);
+				}
+			}
+			item.offset = stream.Position;
+			stream.Seek(item.compressedSize, SeekOrigin.Current);
+			return item;
+		}
+
+		/// <summary>
+		/// Takes the item out into folder, its file being folder plus key; a key ending in '/'
+		/// only makes the folder. An exception goes to the archive's ErrorRaised handlers and
+		/// is thrown again unless one of them flagged it.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal void Extract(string folder, Settings.ApplyOptions options)
+		{
+			string path = Path.Combine(folder, key);
+			try
+			{
+				if (key.EndsWith("/"))
+				{
+					Directory.CreateDirectory(path);
+					return;
+				}
+				if (File.Exists(path))
+				{
+					if (options == Settings.ApplyOptions.Throw)
+					{
+						throw new IOException("The file exists: " + path);
+					}
+					if (options == Settings.ApplyOptions.Skip)
+					{
+						return;
+					}
+					if (options == Settings.ApplyOptions.Ask)
+					{
+						archive.RaiseItemAddedForKey(this, path);
+						if (File.Exists(path))
+						{
+							return;
+						}
+					}
+				}
+				if (archive.RaiseItemAddedByKey(this, path, true))
+				{
+					return;
+				}
+				Directory.CreateDirectory(Path.GetDirectoryName(path));
+				Stream stream = (Stream)PeekValue(archive);
+				stream.Position = offset;
+				// The archive's own stream stays open: only the DeflateStream over it is disposed.
+				using (DeflateStream deflate = ResolveHandle(this) == DynamicResults.ConnectionSettings.Deflated ? new DeflateStream(stream, CompressionMode.Decompress, true) : null)
+				using (FileStream output = File.Create(path))
+				{
+					Stream input = (Stream)deflate ?? stream;
+					byte[] buffer = new byte[81920];
+					long done = 0;
+					while (done < size)
+					{
+						int read = CopyBlock(input, buffer, 0, (int)Math.Min(buffer.Length, size - done), null);
+						if (read == 0)
+						{
+							throw new EndOfStreamException(key);
+						}
+						output.Write(buffer, 0, read);
+						done += read;
+						if (TryAdvance(archive, this, done, size))
+						{
+							break;
+						}
+					}
+				}
+				if (modified.HasValue)
+				{
+					File.SetLastWriteTimeUtc(path, modified.Value);
+				}
+				archive.RaiseItemAddedByKey(this, path, false);
+			}
+			catch (Exception ex)
+			{
+				if (!ReportFailure(archive, this, ex))
+				{
+					throw;
+				}
+			}
 		}
 
 		private sealed partial class RegexRewriter

@@ -2,6 +2,8 @@ using Interop;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
@@ -283,6 +285,210 @@ namespace Bridge.Dynamic
 			// Options are applied first so that RemoveEntry runs with them in place.
 			UseOptions(options);
 			RemoveEntry(key, true);
+		}
+
+		private EventHandler<CollectionHelpers.CollectionOps> errorHandler;
+
+		private EventHandler<ValueHelpers.ItemEventArgs> itemRemoved;
+
+		private EventHandler<TextHelpers.ClosedEventArgs> closedHandler;
+
+		private readonly object context = new object();
+
+		// The three flags are sticky: once a handler flags an event, its flag stays set.
+		private bool isHandled;
+
+		private bool hasChanges;
+
+		private bool isBusy;
+
+		private readonly Dictionary<string, CallForwarder> items = new Dictionary<string, CallForwarder>();
+
+		private readonly string path;
+
+		private readonly Stream stream;
+
+		private Settings.ApplyOptions options;
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public DynamicCallSites(string path)
+		{
+			this.path = path;
+			stream = File.OpenRead(path);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void Dispose()
+		{
+			stream.Dispose();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public IEnumerator<CallForwarder> GetEnumerator()
+		{
+			return items.Values.GetEnumerator();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		IEnumerator IEnumerable.GetEnumerator()
+		{
+			return GetEnumerator();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		[SpecialName]
+		public void AddItemAddedHandler(EventHandler<CollectionHelpers.CollectionOps> handler)
+		{
+			EventHandler<CollectionHelpers.CollectionOps> eventHandler = errorHandler;
+			EventHandler<CollectionHelpers.CollectionOps> eventHandler2;
+			do
+			{
+				eventHandler2 = eventHandler;
+				EventHandler<CollectionHelpers.CollectionOps> value = (EventHandler<CollectionHelpers.CollectionOps>)Delegate.Combine(eventHandler2, handler);
+				eventHandler = Interlocked.CompareExchange(ref errorHandler, value, eventHandler2);
+			}
+			while ((object)eventHandler != eventHandler2);
+		}
+
+		/// <summary>
+		/// Reads every local file header from the stream's position on, keying each item by its
+		/// name in archive order.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void Load()
+		{
+			RaiseCancelableItemRemoved();
+			CallForwarder item;
+			while (!hasChanges && (item = CallForwarder.Read(this, stream, items)) != null)
+			{
+				items.Add(item.key, item);
+				RaiseItemRemoved(item);
+			}
+			RaiseItemRemovedLater();
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public void UseOptions(Settings.ApplyOptions options)
+		{
+			this.options = options;
+		}
+
+		/// <summary>
+		/// Takes every item out into the folder key, stopping once a handler has flagged an event.
+		/// </summary>
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private void RemoveEntry(string key, bool notify)
+		{
+			if (notify)
+			{
+				NotifyItemAddedByValue(key);
+			}
+			int index = 0;
+			foreach (CallForwarder item in items.Values)
+			{
+				RaiseItemAdded(index, true, item, key);
+				item.Extract(key, options);
+				RaiseItemAdded(index, false, item, key);
+				index++;
+				if (isHandled)
+				{
+					break;
+				}
+			}
+			if (notify && !isHandled)
+			{
+				NotifyItemAddedByName(key);
+			}
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal Stream utrMdLHyNE()
+		{
+			return stream;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private string GetSource()
+		{
+			return Path.GetFileName(path);
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		private string GetErrorSource()
+		{
+			return path;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static int GetDictionaryCount(object o)
+		{
+			return ((Dictionary<string, CallForwarder>)o).Count;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static bool IsCancelled(object o)
+		{
+			return ((CancelEventArgs)o).Cancel;
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetPairedItem(object source, object folder)
+		{
+			return new CollectionHelpers.CollectionOps { Source = (string)source, Mode = ParameterTypes.ChangeMode.Started, Key = (string)folder };
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetPairValue(object source, object folder)
+		{
+			return new CollectionHelpers.CollectionOps { Source = (string)source, Mode = ParameterTypes.ChangeMode.Completed, Key = (string)folder };
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetNamedValue(object source, object item, object path)
+		{
+			return new CollectionHelpers.CollectionOps { Source = (string)source, Mode = ParameterTypes.ChangeMode.Writing, Target = (CallForwarder)item, Key = (string)path };
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetKeyedValue(object source, object item, object path)
+		{
+			return new CollectionHelpers.CollectionOps { Source = (string)source, Mode = ParameterTypes.ChangeMode.Written, Target = (CallForwarder)item, Key = (string)path };
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetRangeValue(object source, object item, long done, long total)
+		{
+			return new CollectionHelpers.CollectionOps { Source = (string)source, Mode = ParameterTypes.ChangeMode.Progress, Target = (CallForwarder)item, Start = done, End = total };
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetIndexedValue(object source, object item, object path)
+		{
+			return new CollectionHelpers.CollectionOps { Source = (string)source, Mode = ParameterTypes.ChangeMode.Exists, Target = (CallForwarder)item, Key = (string)path };
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetFirstValue(object source)
+		{
+			return new ValueHelpers.ItemEventArgs { Source = (string)source, Mode = ParameterTypes.ChangeMode.Started };
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetLastValue(object source)
+		{
+			return new ValueHelpers.ItemEventArgs { Source = (string)source, Mode = ParameterTypes.ChangeMode.Completed };
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetValueAtIndex(object source, object item, int count)
+		{
+			return new ValueHelpers.ItemEventArgs { Source = (string)source, Mode = ParameterTypes.ChangeMode.After, Target = (CallForwarder)item, Count = count };
+		}
+
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		internal static object GetFormattedValue(object source, object item, object error)
+		{
+			return new TextHelpers.ClosedEventArgs { Source = (string)source, Target = (CallForwarder)item, Error = (Exception)error };
 		}
 	}
 }

@@ -1,0 +1,13 @@
+namespace Settings
+{
+	/// <summary>
+	/// What taking an item out does when its file already exists.
+	/// </summary>
+	internal enum ApplyOptions
+	{
+		Throw,
+		Overwrite,
+		Skip,
+		Ask
+	}
+}
