@@ -8,6 +8,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using TextHelpers;
 using ValueHelpers;
 using Xunit;
@@ -220,6 +221,38 @@ public class ArchiveTests
 		Assert.Equal(zip, error.Source);
 		Assert.Equal("a.txt", error.Target.key);
 		Assert.NotNull(error.Error);
+	}
+
+	[Fact]
+	public void RaiseError_HandlerRemovedWhileAnotherRaiseWaitsForTheLock()
+	{
+		Exception failure = null;
+		using (DynamicCallSites archive = new DynamicCallSites(MakeZip(("a.txt", "one", CompressionLevel.Optimal))))
+		{
+			Thread second = new Thread(() =>
+			{
+				try { archive.RaiseErrorLocked(null, new IOException()); }
+				catch (Exception e) { failure = e; }
+			});
+			EventHandler<ClosedEventArgs> onError = null;
+			onError = (sender, e) =>
+			{
+				if (Thread.CurrentThread == second)
+				{
+					return;
+				}
+				second.Start();
+				while ((second.ThreadState & ThreadState.WaitSleepJoin) == 0)
+				{
+					Thread.Sleep(1);
+				}
+				archive.RemoveErrorRaisedHandler(onError);
+			};
+			archive.AddErrorRaisedHandler(onError);
+			archive.RaiseErrorLocked(null, new IOException());
+			second.Join();
+		}
+		Assert.Null(failure);
 	}
 
 	[Fact]

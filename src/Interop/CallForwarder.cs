@@ -707,8 +707,12 @@ namespace Interop
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			internal DateTime ReadDateTime()
 			{
-				// Reads a signed 32-bit count of seconds. BitConverter throws if fewer than four
-				// bytes of Buffer follow Offset.
+				// Reads a signed 32-bit count of seconds, and throws if fewer than four bytes of the
+				// window remain.
+				if (this.Remaining < 4)
+				{
+					throw new EndOfStreamException();
+				}
 				int seconds = DateTimeReader.ToInt32(this.Buffer, this.Offset);
 				this.Offset += 4;
 				this.Remaining -= 4;

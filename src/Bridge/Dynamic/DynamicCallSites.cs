@@ -244,7 +244,9 @@ namespace Bridge.Dynamic
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal bool RaiseErrorLocked(CallForwarder target, Exception error)
 		{
-			if (closedHandler != null)
+			// Read once, so a handler removed by another thread after the check is still called.
+			EventHandler<TextHelpers.ClosedEventArgs> handler = closedHandler;
+			if (handler != null)
 			{
 				object obj = context;
 				bool flag = default(bool);
@@ -254,7 +256,7 @@ namespace Bridge.Dynamic
 					// block releases it only in that case.
 					Monitor.Enter(obj, ref flag);
 					TextHelpers.ClosedEventArgs e = (TextHelpers.ClosedEventArgs)GetFormattedValue(GetErrorSource(), target, error);
-					closedHandler(this, e);
+					handler(this, e);
 					if (IsCancelled(e))
 					{
 						isBusy = true;
