@@ -9,7 +9,7 @@ namespace SF5WgLn1r4FgrqSDMTa
 	internal static class StringTable
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static string drxTA0lMIO(int id)
+		internal static string GetString(int id)
 		{
 			return id.ToString(CultureInfo.InvariantCulture);
 		}
@@ -21,7 +21,7 @@ namespace LogHelpers
 	internal static class Bootstrap
 	{
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static void M2U5CFSzWYCWE()
+		internal static void Initialize()
 		{
 		}
 	}

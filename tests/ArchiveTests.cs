@@ -275,7 +275,7 @@ public class ArchiveTests
 		Assert.Equal(0, calls);
 
 		archive.Dispose();
-		Assert.False(archive.utrMdLHyNE().CanRead);
+		Assert.False(archive.GetStream().CanRead);
 	}
 
 	[Fact]

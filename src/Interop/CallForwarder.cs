@@ -19,7 +19,7 @@ namespace Interop
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static DynamicResults.ConnectionSettings ResolveHandle(object o)
 		{
-			return ((CallForwarder)o).nv5rqoxmGY();
+			return ((CallForwarder)o).GetCompressionMethod();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -37,7 +37,7 @@ namespace Interop
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int CopyBlock(object o, object target, int offset, int count, object state)
 		{
-			return RuntimeHelpers.BlockCopier.Elr5KfyXiL(o, target, offset, count, state);
+			return RuntimeHelpers.BlockCopier.ReadBlock(o, target, offset, count, state);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -83,13 +83,13 @@ namespace Interop
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static int EncodeChunk(object o, int index, ushort value)
 		{
-			return AJ9N1UCw3S(o, index, value);
+			return WriteUInt16(o, index, value);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object PeekValue(object o)
 		{
-			return ((Bridge.Dynamic.DynamicCallSites)o).utrMdLHyNE();
+			return ((Bridge.Dynamic.DynamicCallSites)o).GetStream();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -264,11 +264,6 @@ namespace Interop
 		}
 
 		/// <summary>
-		/// The epoch that DateTimeReader adds its seconds to.
-		/// </summary>
-		internal static readonly DateTime aQwWDXyOqE = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-
-		/// <summary>
 		/// The item's name in the archive, unique within it.
 		/// </summary>
 		internal string key;
@@ -292,7 +287,7 @@ namespace Interop
 		internal DateTime? modified;
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int AJ9N1UCw3S(object o, int index, ushort value)
+		internal static int WriteUInt16(object o, int index, ushort value)
 		{
 			((byte[])o)[index] = (byte)value;
 			((byte[])o)[index + 1] = (byte)(value >> 8);
@@ -300,7 +295,7 @@ namespace Interop
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal DynamicResults.ConnectionSettings nv5rqoxmGY()
+		internal DynamicResults.ConnectionSettings GetCompressionMethod()
 		{
 			return method;
 		}
@@ -545,7 +540,7 @@ namespace Interop
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			internal static object LookupString(int o)
 			{
-				return SF5WgLn1r4FgrqSDMTa.StringTable.drxTA0lMIO(o);
+				return SF5WgLn1r4FgrqSDMTa.StringTable.GetString(o);
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
@@ -629,7 +624,7 @@ namespace Interop
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			internal static void EnsureInitialized()
 			{
-				LogHelpers.Bootstrap.M2U5CFSzWYCWE();
+				LogHelpers.Bootstrap.Initialize();
 			}
 		}
 
@@ -665,13 +660,13 @@ namespace Interop
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			internal static void Initialize()
 			{
-				LogHelpers.Bootstrap.M2U5CFSzWYCWE();
+				LogHelpers.Bootstrap.Initialize();
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			internal static object LookupString(int o)
 			{
-				return SF5WgLn1r4FgrqSDMTa.StringTable.drxTA0lMIO(o);
+				return SF5WgLn1r4FgrqSDMTa.StringTable.GetString(o);
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
@@ -716,16 +711,16 @@ namespace Interop
 				int seconds = DateTimeReader.ToInt32(this.Buffer, this.Offset);
 				this.Offset += 4;
 				this.Remaining -= 4;
-				// The seconds are added to aQwWDXyOqE. For example, 90 gives that value plus 1
+				// The seconds are added to DateTime.UnixEpoch. For example, 90 gives that value plus 1
 				// minute 30 seconds, and a negative count goes back before it. AddSeconds throws
 				// ArgumentOutOfRangeException if the result falls outside DateTime's range.
-				return CallForwarder.aQwWDXyOqE.AddSeconds((double)seconds);
+				return DateTime.UnixEpoch.AddSeconds((double)seconds);
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			internal static void Initialize()
 			{
-				LogHelpers.Bootstrap.M2U5CFSzWYCWE();
+				LogHelpers.Bootstrap.Initialize();
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]

@@ -10,7 +10,7 @@ namespace RuntimeHelpers
 		/// and returns the bytes read.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static int Elr5KfyXiL(object o, object buffer, int offset, int count, object state)
+		internal static int ReadBlock(object o, object buffer, int offset, int count, object state)
 		{
 			int total = 0;
 			while (total < count)

@@ -404,7 +404,7 @@ namespace Bridge.Dynamic
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal Stream utrMdLHyNE()
+		internal Stream GetStream()
 		{
 			return stream;
 		}
