@@ -20,8 +20,8 @@ internal static class Program
 		}
 		using (DynamicCallSites archive = new DynamicCallSites(args[0]))
 		{
-			archive.AddItemRemovedHandler(OnItemRead);
-			archive.AddItemAddedHandler(OnItemAdded);
+			archive.AddReadingHandler(OnReading);
+			archive.AddExtractingHandler(OnExtracting);
 			archive.AddErrorRaisedHandler(OnError);
 			archive.Load();
 			if (args.Length > 2)
@@ -37,7 +37,7 @@ internal static class Program
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	private static void OnItemRead(object sender, ValueHelpers.ItemEventArgs e)
+	private static void OnReading(object sender, ValueHelpers.ItemEventArgs e)
 	{
 		if (e.Mode == ParameterTypes.ChangeMode.After)
 		{
@@ -46,7 +46,7 @@ internal static class Program
 	}
 
 	[MethodImpl(MethodImplOptions.NoInlining)]
-	private static void OnItemAdded(object sender, CollectionHelpers.CollectionOps e)
+	private static void OnExtracting(object sender, CollectionHelpers.CollectionOps e)
 	{
 		if (e.Mode == ParameterTypes.ChangeMode.Written)
 		{

@@ -63,7 +63,7 @@ public class ArchiveTests
 		string zip = MakeZip(("a.txt", "one", CompressionLevel.NoCompression), ("b/c.txt", "two", CompressionLevel.Optimal), ("a.txt", "three", CompressionLevel.Optimal));
 		List<(ChangeMode, int)> seen = new List<(ChangeMode, int)>();
 		using DynamicCallSites archive = new DynamicCallSites(zip);
-		archive.AddItemRemovedHandler((sender, e) => seen.Add((e.Mode, e.Count)));
+		archive.AddReadingHandler((sender, e) => seen.Add((e.Mode, e.Count)));
 		archive.Load();
 
 		List<CallForwarder> items = archive.ToList();
@@ -81,7 +81,7 @@ public class ArchiveTests
 	public void Load_CancelStopsReading(int cancelAt, int expected)
 	{
 		using DynamicCallSites archive = new DynamicCallSites(MakeZip(("a", "1", CompressionLevel.Optimal), ("b", "2", CompressionLevel.Optimal)));
-		archive.AddItemRemovedHandler((sender, e) => e.Cancel = (int)e.Mode == cancelAt);
+		archive.AddReadingHandler((sender, e) => e.Cancel = (int)e.Mode == cancelAt);
 		archive.Load();
 		Assert.Equal(expected, archive.Count());
 	}
@@ -125,7 +125,7 @@ public class ArchiveTests
 		string zip = MakeZip(("d/", "", CompressionLevel.NoCompression), ("a.txt", "one", CompressionLevel.NoCompression), ("d/e/b.txt", "two", CompressionLevel.Optimal));
 		List<string> seen = new List<string>();
 		using DynamicCallSites archive = new DynamicCallSites(zip);
-		archive.AddItemAddedHandler((sender, e) => seen.Add(e.Mode + " " + e.Index + " " + e.Count + " " + e.Start + "/" + e.End));
+		archive.AddExtractingHandler((sender, e) => seen.Add(e.Mode + " " + e.Index + " " + e.Count + " " + e.Start + "/" + e.End));
 		archive.Load();
 		archive.RemoveKey(Path.Combine(dir, "out"));
 
@@ -146,7 +146,7 @@ public class ArchiveTests
 	{
 		List<ChangeMode> seen = new List<ChangeMode>();
 		using DynamicCallSites archive = new DynamicCallSites(MakeZip(("a", "1", CompressionLevel.Optimal), ("b", "2", CompressionLevel.Optimal)));
-		archive.AddItemAddedHandler((sender, e) =>
+		archive.AddExtractingHandler((sender, e) =>
 		{
 			seen.Add(e.Mode);
 			e.Cancel = e.Mode == ChangeMode.Progress;
@@ -170,7 +170,7 @@ public class ArchiveTests
 		File.WriteAllText(file, "old");
 		bool asked = false;
 		using DynamicCallSites archive = new DynamicCallSites(MakeZip(("a.txt", "new", CompressionLevel.Optimal)));
-		archive.AddItemAddedHandler((sender, e) =>
+		archive.AddExtractingHandler((sender, e) =>
 		{
 			if (e.Mode == ChangeMode.Exists && e.Key == file)
 			{
@@ -260,15 +260,15 @@ public class ArchiveTests
 	{
 		int calls = 0;
 		EventHandler<ValueHelpers.ItemEventArgs> onRead = (sender, e) => calls++;
-		EventHandler<CollectionOps> onAdded = (sender, e) => calls++;
+		EventHandler<CollectionOps> onExtracting = (sender, e) => calls++;
 		EventHandler<ClosedEventArgs> onError = (sender, e) => e.Cancel = true;
 		Directory.CreateDirectory(Path.Combine(dir, "out", "a.txt"));
 		DynamicCallSites archive = new DynamicCallSites(MakeZip(("a.txt", "one", CompressionLevel.Optimal)));
-		archive.AddItemRemovedHandler(onRead);
-		archive.AddItemAddedHandler(onAdded);
+		archive.AddReadingHandler(onRead);
+		archive.AddExtractingHandler(onExtracting);
 		archive.AddErrorRaisedHandler(onError);
-		archive.RemoveItemRemovedHandler(onRead);
-		archive.RemoveItemAddedHandler(onAdded);
+		archive.RemoveReadingHandler(onRead);
+		archive.RemoveExtractingHandler(onExtracting);
 		archive.RemoveErrorRaisedHandler(onError);
 		archive.Load();
 		Assert.Throws<UnauthorizedAccessException>(() => archive.RemoveKey(Path.Combine(dir, "out")));

@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 namespace CollectionHelpers
 {
 	/// <summary>
-	/// Data of the ItemAdded events raised while items are taken out into a folder.
+	/// Data of the Extracting events raised while items are taken out into a folder.
 	/// </summary>
 	internal sealed class CollectionOps : CancelEventArgs
 	{

@@ -25,7 +25,7 @@ namespace Interop
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static bool TryAdvance(object o, object forwarder, long start, long end)
 		{
-			return ((Bridge.Dynamic.DynamicCallSites)o).RaiseItemAddedAt((CallForwarder)forwarder, start, end);
+			return ((Bridge.Dynamic.DynamicCallSites)o).RaiseExtractingProgress((CallForwarder)forwarder, start, end);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -393,14 +393,14 @@ namespace Interop
 					}
 					if (options == Settings.ApplyOptions.Ask)
 					{
-						archive.RaiseItemAddedForKey(this, path);
+						archive.RaiseExtractingExists(this, path);
 						if (File.Exists(path))
 						{
 							return;
 						}
 					}
 				}
-				if (archive.RaiseItemAddedByKey(this, path, true))
+				if (archive.RaiseExtractingWrite(this, path, true))
 				{
 					return;
 				}
@@ -433,7 +433,7 @@ namespace Interop
 				{
 					File.SetLastWriteTimeUtc(path, modified.Value);
 				}
-				archive.RaiseItemAddedByKey(this, path, false);
+				archive.RaiseExtractingWrite(this, path, false);
 			}
 			catch (Exception ex)
 			{

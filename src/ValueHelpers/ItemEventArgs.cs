@@ -4,7 +4,7 @@ using System.ComponentModel;
 namespace ValueHelpers
 {
 	/// <summary>
-	/// Data of the ItemRemoved events raised while an archive's items are read.
+	/// Data of the Reading events raised while an archive's items are read.
 	/// </summary>
 	internal sealed class ItemEventArgs : CancelEventArgs
 	{

@@ -12,15 +12,15 @@ namespace Bridge.Dynamic
 	internal sealed partial class DynamicCallSites : IEnumerable<CallForwarder>, IEnumerable, IDisposable
 	{
 		/// <summary>
-		/// Lock-free unsubscribe from errorHandler. Delegates are immutable, so each pass builds a
+		/// Lock-free unsubscribe from Extracting. Delegates are immutable, so each pass builds a
 		/// new list and stores it only if the field still holds the snapshot. If another thread
 		/// changed the field meanwhile, the loop retries with the fresh value.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		[SpecialName]
-		public void RemoveItemAddedHandler(EventHandler<CollectionHelpers.CollectionOps> handler)
+		public void RemoveExtractingHandler(EventHandler<CollectionHelpers.CollectionOps> handler)
 		{
-			EventHandler<CollectionHelpers.CollectionOps> eventHandler = errorHandler;
+			EventHandler<CollectionHelpers.CollectionOps> eventHandler = extracting;
 			EventHandler<CollectionHelpers.CollectionOps> eventHandler2;
 			do
 			{
@@ -28,101 +28,101 @@ namespace Bridge.Dynamic
 				// Delegate.Remove drops the last matching entry and leaves the list unchanged when
 				// the handler is absent. It yields null once the list is empty.
 				EventHandler<CollectionHelpers.CollectionOps> value = (EventHandler<CollectionHelpers.CollectionOps>)Delegate.Remove(eventHandler2, handler);
-				eventHandler = Interlocked.CompareExchange(ref errorHandler, value, eventHandler2);
+				eventHandler = Interlocked.CompareExchange(ref extracting, value, eventHandler2);
 			}
 			while ((object)eventHandler != eventHandler2);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void RaiseItemAdded(int index, bool state, CallForwarder target, string key)
+		private void RaiseExtractingItem(int index, bool before, CallForwarder target, string folder)
 		{
 			// The field is read once into a local, so a concurrent unsubscribe cannot make it null
 			// between the check and the call.
-			EventHandler<CollectionHelpers.CollectionOps> eventHandler = errorHandler;
+			EventHandler<CollectionHelpers.CollectionOps> eventHandler = extracting;
 			if (eventHandler != null)
 			{
-				CollectionHelpers.CollectionOps e = new CollectionHelpers.CollectionOps(GetSource(), state, GetDictionaryCount(items), index, target, key);
+				CollectionHelpers.CollectionOps e = new CollectionHelpers.CollectionOps(GetSource(), before, GetDictionaryCount(items), index, target, folder);
 				eventHandler(this, e);
 				// The flag is only set here, never cleared, so once any handler flags an event,
-				// isHandled stays true.
+				// extractingCancelled stays true.
 				if (IsCancelled(e))
 				{
-					isHandled = true;
+					extractingCancelled = true;
 				}
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal bool RaiseItemAddedAt(CallForwarder target, long start, long end)
+		internal bool RaiseExtractingProgress(CallForwarder target, long done, long total)
 		{
-			EventHandler<CollectionHelpers.CollectionOps> eventHandler = errorHandler;
+			EventHandler<CollectionHelpers.CollectionOps> eventHandler = extracting;
 			if (eventHandler != null)
 			{
-				CollectionHelpers.CollectionOps e = (CollectionHelpers.CollectionOps)GetRangeValue(GetSource(), target, start, end);
+				CollectionHelpers.CollectionOps e = (CollectionHelpers.CollectionOps)CreateProgress(GetSource(), target, done, total);
 				eventHandler(this, e);
 				if (IsCancelled(e))
 				{
-					isHandled = true;
+					extractingCancelled = true;
 				}
 			}
 			// Returns the stored flag rather than this event's outcome. It is true if any earlier
 			// event was flagged, and unchanged when no handler is subscribed.
-			return isHandled;
+			return extractingCancelled;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal bool RaiseItemAddedByKey(CallForwarder target, string key, bool byName)
+		internal bool RaiseExtractingWrite(CallForwarder target, string path, bool before)
 		{
-			EventHandler<CollectionHelpers.CollectionOps> eventHandler = errorHandler;
+			EventHandler<CollectionHelpers.CollectionOps> eventHandler = extracting;
 			if (eventHandler != null)
 			{
-				CollectionHelpers.CollectionOps e = (!byName) ? (CollectionHelpers.CollectionOps)GetKeyedValue(GetSource(), target, key) : (CollectionHelpers.CollectionOps)GetNamedValue(GetSource(), target, key);
+				CollectionHelpers.CollectionOps e = (!before) ? (CollectionHelpers.CollectionOps)CreateWritten(GetSource(), target, path) : (CollectionHelpers.CollectionOps)CreateWriting(GetSource(), target, path);
 				eventHandler(this, e);
 				if (IsCancelled(e))
 				{
-					isHandled = true;
+					extractingCancelled = true;
 				}
 			}
-			return isHandled;
+			return extractingCancelled;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal bool RaiseItemAddedForKey(CallForwarder target, string key)
+		internal bool RaiseExtractingExists(CallForwarder target, string path)
 		{
-			EventHandler<CollectionHelpers.CollectionOps> eventHandler = errorHandler;
+			EventHandler<CollectionHelpers.CollectionOps> eventHandler = extracting;
 			EventHandler<CollectionHelpers.CollectionOps> eventHandler2 = eventHandler;
 			if (eventHandler2 != null)
 			{
-				CollectionHelpers.CollectionOps e = (CollectionHelpers.CollectionOps)GetIndexedValue(GetSource(), target, key);
+				CollectionHelpers.CollectionOps e = (CollectionHelpers.CollectionOps)CreateExists(GetSource(), target, path);
 				eventHandler2(this, e);
 				if (IsCancelled(e))
 				{
-					isHandled = true;
+					extractingCancelled = true;
 				}
 			}
-			return isHandled;
+			return extractingCancelled;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void NotifyItemAddedByName(string name)
+		private void RaiseExtractingCompleted(string folder)
 		{
-			EventHandler<CollectionHelpers.CollectionOps> eventHandler = errorHandler;
+			EventHandler<CollectionHelpers.CollectionOps> eventHandler = extracting;
 			if (eventHandler != null)
 			{
 				// The outcome is not checked, so a handler flagging this event has no effect on
 				// the collection.
-				CollectionHelpers.CollectionOps e = (CollectionHelpers.CollectionOps)GetPairValue(GetSource(), name);
+				CollectionHelpers.CollectionOps e = (CollectionHelpers.CollectionOps)CreateExtractingCompleted(GetSource(), folder);
 				eventHandler(this, e);
 			}
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void NotifyItemAddedByValue(string value)
+		private void RaiseExtractingStarted(string folder)
 		{
-			EventHandler<CollectionHelpers.CollectionOps> eventHandler = errorHandler;
+			EventHandler<CollectionHelpers.CollectionOps> eventHandler = extracting;
 			if (eventHandler != null)
 			{
-				CollectionHelpers.CollectionOps e = (CollectionHelpers.CollectionOps)GetPairedItem(GetSource(), value);
+				CollectionHelpers.CollectionOps e = (CollectionHelpers.CollectionOps)CreateExtractingStarted(GetSource(), folder);
 				eventHandler(this, e);
 			}
 		}
@@ -133,76 +133,76 @@ namespace Bridge.Dynamic
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		[SpecialName]
-		public void AddItemRemovedHandler(EventHandler<ValueHelpers.ItemEventArgs> handler)
+		public void AddReadingHandler(EventHandler<ValueHelpers.ItemEventArgs> handler)
 		{
-			EventHandler<ValueHelpers.ItemEventArgs> eventHandler = itemRemoved;
+			EventHandler<ValueHelpers.ItemEventArgs> eventHandler = reading;
 			EventHandler<ValueHelpers.ItemEventArgs> eventHandler2;
 			do
 			{
 				eventHandler2 = eventHandler;
 				EventHandler<ValueHelpers.ItemEventArgs> value = (EventHandler<ValueHelpers.ItemEventArgs>)Delegate.Combine(eventHandler2, handler);
-				eventHandler = Interlocked.CompareExchange(ref itemRemoved, value, eventHandler2);
+				eventHandler = Interlocked.CompareExchange(ref reading, value, eventHandler2);
 			}
 			while ((object)eventHandler != eventHandler2);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		[SpecialName]
-		public void RemoveItemRemovedHandler(EventHandler<ValueHelpers.ItemEventArgs> handler)
+		public void RemoveReadingHandler(EventHandler<ValueHelpers.ItemEventArgs> handler)
 		{
-			EventHandler<ValueHelpers.ItemEventArgs> eventHandler = itemRemoved;
+			EventHandler<ValueHelpers.ItemEventArgs> eventHandler = reading;
 			EventHandler<ValueHelpers.ItemEventArgs> eventHandler2;
 			do
 			{
 				eventHandler2 = eventHandler;
 				EventHandler<ValueHelpers.ItemEventArgs> value = (EventHandler<ValueHelpers.ItemEventArgs>)Delegate.Remove(eventHandler2, handler);
-				eventHandler = Interlocked.CompareExchange(ref itemRemoved, value, eventHandler2);
+				eventHandler = Interlocked.CompareExchange(ref reading, value, eventHandler2);
 			}
 			while ((object)eventHandler != eventHandler2);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void RaiseCancelableItemRemoved()
+		private void RaiseReadingStarted()
 		{
-			EventHandler<ValueHelpers.ItemEventArgs> eventHandler = itemRemoved;
+			EventHandler<ValueHelpers.ItemEventArgs> eventHandler = reading;
 			if (eventHandler == null)
 			{
 				return;
 			}
-			ValueHelpers.ItemEventArgs e = (ValueHelpers.ItemEventArgs)GetFirstValue(GetSource());
+			ValueHelpers.ItemEventArgs e = (ValueHelpers.ItemEventArgs)CreateReadingStarted(GetSource());
 			eventHandler(this, e);
-			// A flagged event sets hasChanges, which nothing here resets.
+			// A flagged event sets readingCancelled, which nothing here resets.
 			if (!IsCancelled(e))
 			{
 				return;
 			}
-			hasChanges = true;
+			readingCancelled = true;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void RaiseItemRemovedLater()
+		private void RaiseReadingCompleted()
 		{
-			EventHandler<ValueHelpers.ItemEventArgs> eventHandler = itemRemoved;
+			EventHandler<ValueHelpers.ItemEventArgs> eventHandler = reading;
 			if (eventHandler == null)
 			{
 				return;
 			}
-			ValueHelpers.ItemEventArgs e = (ValueHelpers.ItemEventArgs)GetLastValue(GetSource());
+			ValueHelpers.ItemEventArgs e = (ValueHelpers.ItemEventArgs)CreateReadingCompleted(GetSource());
 			eventHandler(this, e);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal void RaiseItemRemoved(CallForwarder target)
+		internal void RaiseReadingItem(CallForwarder target)
 		{
-			EventHandler<ValueHelpers.ItemEventArgs> eventHandler = itemRemoved;
+			EventHandler<ValueHelpers.ItemEventArgs> eventHandler = reading;
 			if (eventHandler != null)
 			{
 				// The event carries the entry count at the moment it is raised.
-				ValueHelpers.ItemEventArgs e = (ValueHelpers.ItemEventArgs)GetValueAtIndex(GetSource(), target, GetDictionaryCount(items));
+				ValueHelpers.ItemEventArgs e = (ValueHelpers.ItemEventArgs)CreateItemRead(GetSource(), target, GetDictionaryCount(items));
 				eventHandler(this, e);
 				if (IsCancelled(e))
 				{
-					hasChanges = true;
+					readingCancelled = true;
 				}
 			}
 		}
@@ -211,13 +211,13 @@ namespace Bridge.Dynamic
 		[SpecialName]
 		public void AddErrorRaisedHandler(EventHandler<TextHelpers.ClosedEventArgs> handler)
 		{
-			EventHandler<TextHelpers.ClosedEventArgs> eventHandler = closedHandler;
+			EventHandler<TextHelpers.ClosedEventArgs> eventHandler = errorRaised;
 			EventHandler<TextHelpers.ClosedEventArgs> eventHandler2;
 			do
 			{
 				eventHandler2 = eventHandler;
 				EventHandler<TextHelpers.ClosedEventArgs> value = (EventHandler<TextHelpers.ClosedEventArgs>)Delegate.Combine(eventHandler2, handler);
-				eventHandler = Interlocked.CompareExchange(ref closedHandler, value, eventHandler2);
+				eventHandler = Interlocked.CompareExchange(ref errorRaised, value, eventHandler2);
 			}
 			while ((object)eventHandler != eventHandler2);
 		}
@@ -226,40 +226,40 @@ namespace Bridge.Dynamic
 		[SpecialName]
 		public void RemoveErrorRaisedHandler(EventHandler<TextHelpers.ClosedEventArgs> handler)
 		{
-			EventHandler<TextHelpers.ClosedEventArgs> eventHandler = closedHandler;
+			EventHandler<TextHelpers.ClosedEventArgs> eventHandler = errorRaised;
 			EventHandler<TextHelpers.ClosedEventArgs> eventHandler2;
 			do
 			{
 				eventHandler2 = eventHandler;
 				EventHandler<TextHelpers.ClosedEventArgs> value = (EventHandler<TextHelpers.ClosedEventArgs>)Delegate.Remove(eventHandler2, handler);
-				eventHandler = Interlocked.CompareExchange(ref closedHandler, value, eventHandler2);
+				eventHandler = Interlocked.CompareExchange(ref errorRaised, value, eventHandler2);
 			}
 			while ((object)eventHandler != eventHandler2);
 		}
 
 		/// <summary>
-		/// Handlers run while the lock on context is held, so error events are delivered one at a
+		/// Handlers run while the lock on errorLock is held, so error events are delivered one at a
 		/// time. A handler that waits on another thread needing this lock would block.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal bool RaiseErrorLocked(CallForwarder target, Exception error)
 		{
 			// Read once, so a handler removed by another thread after the check is still called.
-			EventHandler<TextHelpers.ClosedEventArgs> handler = closedHandler;
+			EventHandler<TextHelpers.ClosedEventArgs> handler = errorRaised;
 			if (handler != null)
 			{
-				object obj = context;
+				object obj = errorLock;
 				bool flag = default(bool);
 				try
 				{
 					// The ref flag records whether the lock was actually taken, so the finally
 					// block releases it only in that case.
 					Monitor.Enter(obj, ref flag);
-					TextHelpers.ClosedEventArgs e = (TextHelpers.ClosedEventArgs)GetFormattedValue(GetErrorSource(), target, error);
+					TextHelpers.ClosedEventArgs e = (TextHelpers.ClosedEventArgs)CreateError(GetErrorSource(), target, error);
 					handler(this, e);
 					if (IsCancelled(e))
 					{
-						isBusy = true;
+						errorHandled = true;
 					}
 				}
 				finally
@@ -270,9 +270,9 @@ namespace Bridge.Dynamic
 					}
 				}
 			}
-			// Like the other raise methods, this returns the sticky isBusy flag, which is true if
+			// Like the other raise methods, this returns the sticky errorHandled flag, which is true if
 			// any earlier error was flagged.
-			return isBusy;
+			return errorHandled;
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -289,20 +289,20 @@ namespace Bridge.Dynamic
 			RemoveEntry(key, true);
 		}
 
-		private EventHandler<CollectionHelpers.CollectionOps> errorHandler;
+		private EventHandler<CollectionHelpers.CollectionOps> extracting;
 
-		private EventHandler<ValueHelpers.ItemEventArgs> itemRemoved;
+		private EventHandler<ValueHelpers.ItemEventArgs> reading;
 
-		private EventHandler<TextHelpers.ClosedEventArgs> closedHandler;
+		private EventHandler<TextHelpers.ClosedEventArgs> errorRaised;
 
-		private readonly object context = new object();
+		private readonly object errorLock = new object();
 
 		// The three flags are sticky: once a handler flags an event, its flag stays set.
-		private bool isHandled;
+		private bool extractingCancelled;
 
-		private bool hasChanges;
+		private bool readingCancelled;
 
-		private bool isBusy;
+		private bool errorHandled;
 
 		private readonly Dictionary<string, CallForwarder> items = new Dictionary<string, CallForwarder>();
 
@@ -339,15 +339,15 @@ namespace Bridge.Dynamic
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		[SpecialName]
-		public void AddItemAddedHandler(EventHandler<CollectionHelpers.CollectionOps> handler)
+		public void AddExtractingHandler(EventHandler<CollectionHelpers.CollectionOps> handler)
 		{
-			EventHandler<CollectionHelpers.CollectionOps> eventHandler = errorHandler;
+			EventHandler<CollectionHelpers.CollectionOps> eventHandler = extracting;
 			EventHandler<CollectionHelpers.CollectionOps> eventHandler2;
 			do
 			{
 				eventHandler2 = eventHandler;
 				EventHandler<CollectionHelpers.CollectionOps> value = (EventHandler<CollectionHelpers.CollectionOps>)Delegate.Combine(eventHandler2, handler);
-				eventHandler = Interlocked.CompareExchange(ref errorHandler, value, eventHandler2);
+				eventHandler = Interlocked.CompareExchange(ref extracting, value, eventHandler2);
 			}
 			while ((object)eventHandler != eventHandler2);
 		}
@@ -359,14 +359,14 @@ namespace Bridge.Dynamic
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public void Load()
 		{
-			RaiseCancelableItemRemoved();
+			RaiseReadingStarted();
 			CallForwarder item;
-			while (!hasChanges && (item = CallForwarder.Read(this, stream, items)) != null)
+			while (!readingCancelled && (item = CallForwarder.Read(this, stream, items)) != null)
 			{
 				items.Add(item.key, item);
-				RaiseItemRemoved(item);
+				RaiseReadingItem(item);
 			}
-			RaiseItemRemovedLater();
+			RaiseReadingCompleted();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -383,23 +383,23 @@ namespace Bridge.Dynamic
 		{
 			if (notify)
 			{
-				NotifyItemAddedByValue(key);
+				RaiseExtractingStarted(key);
 			}
 			int index = 0;
 			foreach (CallForwarder item in items.Values)
 			{
-				RaiseItemAdded(index, true, item, key);
+				RaiseExtractingItem(index, true, item, key);
 				item.Extract(key, options);
-				RaiseItemAdded(index, false, item, key);
+				RaiseExtractingItem(index, false, item, key);
 				index++;
-				if (isHandled)
+				if (extractingCancelled)
 				{
 					break;
 				}
 			}
-			if (notify && !isHandled)
+			if (notify && !extractingCancelled)
 			{
-				NotifyItemAddedByName(key);
+				RaiseExtractingCompleted(key);
 			}
 		}
 
@@ -434,61 +434,61 @@ namespace Bridge.Dynamic
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetPairedItem(object source, object folder)
+		internal static object CreateExtractingStarted(object source, object folder)
 		{
 			return new CollectionHelpers.CollectionOps { Source = (string)source, Mode = ParameterTypes.ChangeMode.Started, Key = (string)folder };
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetPairValue(object source, object folder)
+		internal static object CreateExtractingCompleted(object source, object folder)
 		{
 			return new CollectionHelpers.CollectionOps { Source = (string)source, Mode = ParameterTypes.ChangeMode.Completed, Key = (string)folder };
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetNamedValue(object source, object item, object path)
+		internal static object CreateWriting(object source, object item, object path)
 		{
 			return new CollectionHelpers.CollectionOps { Source = (string)source, Mode = ParameterTypes.ChangeMode.Writing, Target = (CallForwarder)item, Key = (string)path };
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetKeyedValue(object source, object item, object path)
+		internal static object CreateWritten(object source, object item, object path)
 		{
 			return new CollectionHelpers.CollectionOps { Source = (string)source, Mode = ParameterTypes.ChangeMode.Written, Target = (CallForwarder)item, Key = (string)path };
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetRangeValue(object source, object item, long done, long total)
+		internal static object CreateProgress(object source, object item, long done, long total)
 		{
 			return new CollectionHelpers.CollectionOps { Source = (string)source, Mode = ParameterTypes.ChangeMode.Progress, Target = (CallForwarder)item, Start = done, End = total };
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetIndexedValue(object source, object item, object path)
+		internal static object CreateExists(object source, object item, object path)
 		{
 			return new CollectionHelpers.CollectionOps { Source = (string)source, Mode = ParameterTypes.ChangeMode.Exists, Target = (CallForwarder)item, Key = (string)path };
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetFirstValue(object source)
+		internal static object CreateReadingStarted(object source)
 		{
 			return new ValueHelpers.ItemEventArgs { Source = (string)source, Mode = ParameterTypes.ChangeMode.Started };
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetLastValue(object source)
+		internal static object CreateReadingCompleted(object source)
 		{
 			return new ValueHelpers.ItemEventArgs { Source = (string)source, Mode = ParameterTypes.ChangeMode.Completed };
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetValueAtIndex(object source, object item, int count)
+		internal static object CreateItemRead(object source, object item, int count)
 		{
 			return new ValueHelpers.ItemEventArgs { Source = (string)source, Mode = ParameterTypes.ChangeMode.After, Target = (CallForwarder)item, Count = count };
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object GetFormattedValue(object source, object item, object error)
+		internal static object CreateError(object source, object item, object error)
 		{
 			return new TextHelpers.ClosedEventArgs { Source = (string)source, Target = (CallForwarder)item, Error = (Exception)error };
 		}
