@@ -26,11 +26,11 @@ internal static class Program
 			archive.Load();
 			if (args.Length > 2)
 			{
-				archive.RemoveKeyWithOptions(args[1], Enum.Parse<Settings.ApplyOptions>(args[2]));
+				archive.ExtractAllWithOptions(args[1], Enum.Parse<Settings.ApplyOptions>(args[2]));
 			}
 			else
 			{
-				archive.RemoveKey(args[1]);
+				archive.ExtractAll(args[1]);
 			}
 		}
 		return 0;

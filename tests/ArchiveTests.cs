@@ -103,7 +103,7 @@ public class ArchiveTests
 		{
 			archive.Load();
 			Assert.Equal(5, archive.Single().size);
-			archive.RemoveKey(Path.Combine(dir, "out"));
+			archive.ExtractAll(Path.Combine(dir, "out"));
 		}
 		Assert.Equal("hello", Out("raw.txt"));
 		Assert.Equal(new DateTime(2001, 9, 9, 1, 46, 40, DateTimeKind.Utc), File.GetLastWriteTimeUtc(Path.Combine(dir, "out", "raw.txt")));
@@ -120,14 +120,14 @@ public class ArchiveTests
 	}
 
 	[Fact]
-	public void RemoveKey_WritesEveryItemWithItsEvents()
+	public void ExtractAll_WritesEveryItemWithItsEvents()
 	{
 		string zip = MakeZip(("d/", "", CompressionLevel.NoCompression), ("a.txt", "one", CompressionLevel.NoCompression), ("d/e/b.txt", "two", CompressionLevel.Optimal));
 		List<string> seen = new List<string>();
 		using DynamicCallSites archive = new DynamicCallSites(zip);
 		archive.AddExtractingHandler((sender, e) => seen.Add(e.Mode + " " + e.Index + " " + e.Count + " " + e.Start + "/" + e.End));
 		archive.Load();
-		archive.RemoveKey(Path.Combine(dir, "out"));
+		archive.ExtractAll(Path.Combine(dir, "out"));
 
 		Assert.True(Directory.Exists(Path.Combine(dir, "out", "d")));
 		Assert.Equal("one", Out("a.txt"));
@@ -142,7 +142,7 @@ public class ArchiveTests
 	}
 
 	[Fact]
-	public void RemoveKey_CancelStopsTheRun()
+	public void ExtractAll_CancelStopsTheRun()
 	{
 		List<ChangeMode> seen = new List<ChangeMode>();
 		using DynamicCallSites archive = new DynamicCallSites(MakeZip(("a", "1", CompressionLevel.Optimal), ("b", "2", CompressionLevel.Optimal)));
@@ -152,7 +152,7 @@ public class ArchiveTests
 			e.Cancel = e.Mode == ChangeMode.Progress;
 		});
 		archive.Load();
-		archive.RemoveKey(Path.Combine(dir, "out"));
+		archive.ExtractAll(Path.Combine(dir, "out"));
 		Assert.False(File.Exists(Path.Combine(dir, "out", "b")));
 		Assert.DoesNotContain(ChangeMode.Completed, seen);
 	}
@@ -162,7 +162,7 @@ public class ArchiveTests
 	[InlineData("Skip", false, "old")]
 	[InlineData("Ask", true, "new")]
 	[InlineData("Ask", false, "old")]
-	public void RemoveKeyWithOptions_HandlesExistingFiles(string option, bool removeOnAsk, string expected)
+	public void ExtractAllWithOptions_HandlesExistingFiles(string option, bool removeOnAsk, string expected)
 	{
 		Settings.ApplyOptions options = Enum.Parse<Settings.ApplyOptions>(option);
 		string file = Path.Combine(dir, "out", "a.txt");
@@ -182,23 +182,23 @@ public class ArchiveTests
 			}
 		});
 		archive.Load();
-		archive.RemoveKeyWithOptions(Path.Combine(dir, "out"), options);
+		archive.ExtractAllWithOptions(Path.Combine(dir, "out"), options);
 		Assert.Equal(expected, File.ReadAllText(file));
 		Assert.Equal(options == Settings.ApplyOptions.Ask, asked);
 	}
 
 	[Fact]
-	public void RemoveKey_ThrowsWhereTheFileExists()
+	public void ExtractAll_ThrowsWhereTheFileExists()
 	{
 		File.WriteAllText(Path.Combine(dir, "a.txt"), "old");
 		using DynamicCallSites archive = new DynamicCallSites(MakeZip(("a.txt", "new", CompressionLevel.Optimal)));
 		archive.Load();
-		Assert.Throws<IOException>(() => archive.RemoveKey(dir));
+		Assert.Throws<IOException>(() => archive.ExtractAll(dir));
 		Assert.Equal("old", File.ReadAllText(Path.Combine(dir, "a.txt")));
 	}
 
 	[Fact]
-	public void RemoveKey_ReportsErrorsAndGoesOnOnlyWhenFlagged()
+	public void ExtractAll_ReportsErrorsAndGoesOnOnlyWhenFlagged()
 	{
 		string zip = MakeZip(("a.txt", "one", CompressionLevel.Optimal), ("b.txt", "two", CompressionLevel.Optimal));
 		Directory.CreateDirectory(Path.Combine(dir, "out", "a.txt"));
@@ -206,7 +206,7 @@ public class ArchiveTests
 		using (DynamicCallSites archive = new DynamicCallSites(zip))
 		{
 			archive.Load();
-			Assert.Throws<UnauthorizedAccessException>(() => archive.RemoveKey(Path.Combine(dir, "out")));
+			Assert.Throws<UnauthorizedAccessException>(() => archive.ExtractAll(Path.Combine(dir, "out")));
 			Assert.False(File.Exists(Path.Combine(dir, "out", "b.txt")));
 
 			archive.AddErrorRaisedHandler((sender, e) =>
@@ -214,7 +214,7 @@ public class ArchiveTests
 				errors.Add(e);
 				e.Cancel = true;
 			});
-			archive.RemoveKey(Path.Combine(dir, "out"));
+			archive.ExtractAll(Path.Combine(dir, "out"));
 		}
 		Assert.Equal("two", Out("b.txt"));
 		ClosedEventArgs error = Assert.Single(errors);
@@ -271,7 +271,7 @@ public class ArchiveTests
 		archive.RemoveExtractingHandler(onExtracting);
 		archive.RemoveErrorRaisedHandler(onError);
 		archive.Load();
-		Assert.Throws<UnauthorizedAccessException>(() => archive.RemoveKey(Path.Combine(dir, "out")));
+		Assert.Throws<UnauthorizedAccessException>(() => archive.ExtractAll(Path.Combine(dir, "out")));
 		Assert.Equal(0, calls);
 
 		archive.Dispose();

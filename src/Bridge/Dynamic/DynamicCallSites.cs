@@ -276,17 +276,17 @@ namespace Bridge.Dynamic
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void RemoveKey(string key)
+		public void ExtractAll(string folder)
 		{
-			RemoveEntry(key, true);
+			ExtractItems(folder, true);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public void RemoveKeyWithOptions(string key, Settings.ApplyOptions options)
+		public void ExtractAllWithOptions(string folder, Settings.ApplyOptions options)
 		{
-			// Options are applied first so that RemoveEntry runs with them in place.
+			// Options are applied first so that ExtractItems runs with them in place.
 			UseOptions(options);
-			RemoveEntry(key, true);
+			ExtractItems(folder, true);
 		}
 
 		private EventHandler<CollectionHelpers.CollectionOps> extracting;
@@ -376,21 +376,21 @@ namespace Bridge.Dynamic
 		}
 
 		/// <summary>
-		/// Takes every item out into the folder key, stopping once a handler has flagged an event.
+		/// Takes every item out into the folder, stopping once a handler has flagged an event.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		private void RemoveEntry(string key, bool notify)
+		private void ExtractItems(string folder, bool notify)
 		{
 			if (notify)
 			{
-				RaiseExtractingStarted(key);
+				RaiseExtractingStarted(folder);
 			}
 			int index = 0;
 			foreach (CallForwarder item in items.Values)
 			{
-				RaiseExtractingItem(index, true, item, key);
-				item.Extract(key, options);
-				RaiseExtractingItem(index, false, item, key);
+				RaiseExtractingItem(index, true, item, folder);
+				item.Extract(folder, options);
+				RaiseExtractingItem(index, false, item, folder);
 				index++;
 				if (extractingCancelled)
 				{
@@ -399,7 +399,7 @@ namespace Bridge.Dynamic
 			}
 			if (notify && !extractingCancelled)
 			{
-				RaiseExtractingCompleted(key);
+				RaiseExtractingCompleted(folder);
 			}
 		}
 
