@@ -17,15 +17,15 @@ namespace Interop
 		/// every forwarder as its own call frame.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static DynamicResults.ConnectionSettings ResolveHandle(object o)
+		internal static DynamicResults.ConnectionSettings GetCompressionMethod(object o)
 		{
 			return ((CallForwarder)o).GetCompressionMethod();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static bool TryAdvance(object o, object forwarder, long start, long end)
+		internal static bool RaiseProgress(object o, object forwarder, long done, long total)
 		{
-			return ((Bridge.Dynamic.DynamicCallSites)o).RaiseExtractingProgress((CallForwarder)forwarder, start, end);
+			return ((Bridge.Dynamic.DynamicCallSites)o).RaiseExtractingProgress((CallForwarder)forwarder, done, total);
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -87,7 +87,7 @@ namespace Interop
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		internal static object PeekValue(object o)
+		internal static object GetArchiveStream(object o)
 		{
 			return ((Bridge.Dynamic.DynamicCallSites)o).GetStream();
 		}
@@ -405,10 +405,10 @@ namespace Interop
 					return;
 				}
 				Directory.CreateDirectory(Path.GetDirectoryName(path));
-				Stream stream = (Stream)PeekValue(archive);
+				Stream stream = (Stream)GetArchiveStream(archive);
 				stream.Position = offset;
 				// The archive's own stream stays open: only the DeflateStream over it is disposed.
-				using (DeflateStream deflate = ResolveHandle(this) == DynamicResults.ConnectionSettings.Deflated ? new DeflateStream(stream, CompressionMode.Decompress, true) : null)
+				using (DeflateStream deflate = GetCompressionMethod(this) == DynamicResults.ConnectionSettings.Deflated ? new DeflateStream(stream, CompressionMode.Decompress, true) : null)
 				using (FileStream output = File.Create(path))
 				{
 					Stream input = (Stream)deflate ?? stream;
@@ -423,7 +423,7 @@ namespace Interop
 						}
 						output.Write(buffer, 0, read);
 						done += read;
-						if (TryAdvance(archive, this, done, size))
+						if (RaiseProgress(archive, this, done, size))
 						{
 							break;
 						}
