@@ -125,7 +125,7 @@ public class ArchiveTests
 		string zip = MakeZip(("d/", "", CompressionLevel.NoCompression), ("a.txt", "one", CompressionLevel.NoCompression), ("d/e/b.txt", "two", CompressionLevel.Optimal));
 		List<string> seen = new List<string>();
 		using DynamicCallSites archive = new DynamicCallSites(zip);
-		archive.AddExtractingHandler((sender, e) => seen.Add(e.Mode + " " + e.Index + " " + e.Count + " " + e.Start + "/" + e.End));
+		archive.AddExtractingHandler((sender, e) => seen.Add(e.Mode + " " + e.Index + " " + e.Count + " " + e.Done + "/" + e.Total));
 		archive.Load();
 		archive.ExtractAll(Path.Combine(dir, "out"));
 

@@ -15,10 +15,10 @@ namespace CollectionHelpers
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
-		public CollectionOps(string source, bool state, int count, int index, CallForwarder target, string key)
+		public CollectionOps(string source, bool before, int count, int index, CallForwarder target, string key)
 		{
 			Source = source;
-			Mode = state ? ParameterTypes.ChangeMode.Before : ParameterTypes.ChangeMode.After;
+			Mode = before ? ParameterTypes.ChangeMode.Before : ParameterTypes.ChangeMode.After;
 			Count = count;
 			Index = index;
 			Target = target;
@@ -37,8 +37,8 @@ namespace CollectionHelpers
 
 		public string Key;
 
-		public long Start;
+		public long Done;
 
-		public long End;
+		public long Total;
 	}
 }

@@ -460,7 +460,7 @@ namespace Bridge.Dynamic
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		internal static object CreateProgress(object source, object item, long done, long total)
 		{
-			return new CollectionHelpers.CollectionOps { Source = (string)source, Mode = ParameterTypes.ChangeMode.Progress, Target = (CallForwarder)item, Start = done, End = total };
+			return new CollectionHelpers.CollectionOps { Source = (string)source, Mode = ParameterTypes.ChangeMode.Progress, Target = (CallForwarder)item, Done = done, Total = total };
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
