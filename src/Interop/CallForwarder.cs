@@ -455,7 +455,7 @@ namespace Interop
 			/// Counts RewriteText calls since the last ResetCounter. It is never lowered, only
 			/// reset to zero.
 			/// </summary>
-			private static int matchCount;
+			private static int rewriteCount;
 
 			/// <summary>
 			/// Call this before a new run of rewrites. Without it, the 26th call overall throws.
@@ -463,7 +463,7 @@ namespace Interop
 			[MethodImpl(MethodImplOptions.NoInlining)]
 			internal static void ResetCounter()
 			{
-				matchCount = 0;
+				rewriteCount = 0;
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
@@ -471,8 +471,8 @@ namespace Interop
 			{
 				// The counter goes up before the limit check, so the 26th call after a reset
 				// throws OverflowException without changing the text.
-				matchCount++;
-				if (matchCount > 25)
+				rewriteCount++;
+				if (rewriteCount > 25)
 				{
 					throw new OverflowException((string)LookupString(535396));
 				}
@@ -534,7 +534,7 @@ namespace Interop
 				// The pattern is taken from the string table once per process, when the type is
 				// first used.
 				regex = new Regex((string)LookupString(535490));
-				matchCount = 0;
+				rewriteCount = 0;
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]
