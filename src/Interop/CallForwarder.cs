@@ -411,7 +411,7 @@ namespace Interop
 				using (DeflateStream deflate = GetCompressionMethod(this) == DynamicResults.ConnectionSettings.Deflated ? new DeflateStream(stream, CompressionMode.Decompress, true) : null)
 				using (FileStream output = File.Create(path))
 				{
-					Stream input = (Stream)deflate ?? stream;
+					Stream input = deflate ?? stream;
 					byte[] buffer = new byte[81920];
 					long done = 0;
 					while (done < size)
@@ -714,7 +714,7 @@ namespace Interop
 				// The seconds are added to DateTime.UnixEpoch. For example, 90 gives that value plus 1
 				// minute 30 seconds, and a negative count goes back before it. AddSeconds throws
 				// ArgumentOutOfRangeException if the result falls outside DateTime's range.
-				return DateTime.UnixEpoch.AddSeconds((double)seconds);
+				return DateTime.UnixEpoch.AddSeconds(seconds);
 			}
 
 			[MethodImpl(MethodImplOptions.NoInlining)]

@@ -90,11 +90,10 @@ namespace Bridge.Dynamic
 		internal bool RaiseExtractingExists(CallForwarder target, string path)
 		{
 			EventHandler<CollectionHelpers.CollectionOps> eventHandler = extracting;
-			EventHandler<CollectionHelpers.CollectionOps> eventHandler2 = eventHandler;
-			if (eventHandler2 != null)
+			if (eventHandler != null)
 			{
 				CollectionHelpers.CollectionOps e = (CollectionHelpers.CollectionOps)CreateExists(GetSource(), target, path);
-				eventHandler2(this, e);
+				eventHandler(this, e);
 				if (IsCancelled(e))
 				{
 					extractingCancelled = true;
@@ -248,25 +247,13 @@ namespace Bridge.Dynamic
 			EventHandler<TextHelpers.ClosedEventArgs> handler = errorRaised;
 			if (handler != null)
 			{
-				object obj = errorLock;
-				bool flag = default(bool);
-				try
+				lock (errorLock)
 				{
-					// The ref flag records whether the lock was actually taken, so the finally
-					// block releases it only in that case.
-					Monitor.Enter(obj, ref flag);
 					TextHelpers.ClosedEventArgs e = (TextHelpers.ClosedEventArgs)CreateError(GetErrorSource(), target, error);
 					handler(this, e);
 					if (IsCancelled(e))
 					{
 						errorHandled = true;
-					}
-				}
-				finally
-				{
-					if (flag)
-					{
-						Monitor.Exit(obj);
 					}
 				}
 			}
